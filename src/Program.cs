@@ -528,7 +528,7 @@ namespace UlaaUpdateAssistant
                     }
                     else
                     {
-                        string[] parts = resourceNames[i].Split('.', 3);
+                        string[] parts = resourceNames[i].Split(new[] { '.' }, 3);
                         tempFilePath = Path.Combine(extractionDir, parts[2]);
                     }
                     Utils.ExtractResourceToTemp(resourceBytes[i]!, tempFilePath);
@@ -615,7 +615,7 @@ namespace UlaaUpdateAssistant
 
         private static void PerformUpgrade(bool isSystemLevel)
         {
-            var upgradeToV2 = new UpgradeToV2(isSystemLevel: isSystemLevel, Program.offline, Program.upgrade, Program.background);
+            var upgradeToV2 = new UpgradeToV2(systemLevel: isSystemLevel, Program.offline, Program.upgrade, Program.background);
             if (background)
             {
                 Task.Run(upgradeToV2.RunInBackground);

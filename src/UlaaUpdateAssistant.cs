@@ -747,7 +747,7 @@ public partial class UlaaUpdateAssistant : Form
 
 			try
 			{
-				File.Move(newInstallerPath, installerFile, overwrite: true);
+				Utils.RemoveFile(installerFile); File.Move(newInstallerPath, installerFile);
 			}
 			catch (Exception ex)
 			{

@@ -44,8 +44,8 @@ namespace UlaaUpdateAssistant
                 using HttpResponseMessage response = await httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
 
-                await using Stream httpStream = await response.Content.ReadAsStreamAsync();
-                await using FileStream fileStream = new FileStream(outPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+                using Stream httpStream = await response.Content.ReadAsStreamAsync();
+                using FileStream fileStream = new FileStream(outPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
                 await httpStream.CopyToAsync(fileStream, 81920, timeout.Token); // large buffer for speed
                 Program.Log("File downloaded to " + outPath);
             }
