@@ -1,0 +1,144 @@
+using System.Diagnostics;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Tests
+{
+    // One stand-in world (stubs/world.sh) for one job test: its own folder, HOME, registry, update server and
+    // Xvfb, the built exe copied into Dir/run. Dispose ends every process the test and the world started.
+    sealed class World : IDisposable
+    {
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        public static readonly string BuiltExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UlaaUpdateAssistant.exe");
+        public static readonly string UpdaterVersion = FileVersionInfo.GetVersionInfo(BuiltExe).FileVersion!.Substring(0, 5);
+
+        public string Dir { get; } = Path.Combine(Path.GetTempPath(), "world-" + Guid.NewGuid().ToString("N"));
+        public string Exe => Path.Combine(Dir, "run", "UlaaUpdateAssistant.exe");
+        public string InstallDir => Path.Combine(Dir, "home", ".local", "share", "Evdeza", "Ulaa", "Application");
+        public string InstalledExe => Path.Combine(InstallDir, "UlaaUpdateAssistant", "UlaaUpdateAssistant.exe");
+        private readonly Dictionary<string, string> env = new Dictionary<string, string>();
+        private readonly List<Process> started = new List<Process>();
+
+        public World(string? exe = null)
+        {
+            Sh("up");
+            foreach (string line in File.ReadAllLines(Path.Combine(Dir, "env")))
+            {
+                env[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Exe)!);
+            File.Copy(exe ?? BuiltExe, Exe);
+            Sh("publish-updater", BuiltExe, UpdaterVersion);
+        }
+
+        public void Sh(string command, params string[] args)
+        {
+            var psi = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.Arguments = string.Join(" ", new[] { Path.Combine(Repo, "stubs", "world.sh"), command, Dir }.Concat(args).Select(a => "\"" + a + "\""));
+            using var process = Process.Start(psi)!;
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, $"world.sh {command}: {output}");
+        }
+
+        // Starts `mono exe args` in the world, from Dir/run.
+        public Process Start(string exe, string args, Dictionary<string, string>? extraEnv = null)
+        {
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false, WorkingDirectory = Path.Combine(Dir, "run") };
+            foreach (var pair in env.Concat(extraEnv ?? new Dictionary<string, string>()))
+            {
+                psi.EnvironmentVariables[pair.Key] = pair.Value;
+            }
+            var process = Process.Start(psi)!;
+            started.Add(process);
+            return process;
+        }
+
+        // Runs the exe to its end and returns its exit code.
+        public int Run(string exe, string args, int timeoutSeconds = 120)
+        {
+            var process = Start(exe, args);
+            Assert.True(process.WaitForExit(timeoutSeconds * 1000), $"{args} did not finish:\n{Log(exe)}");
+            return process.ExitCode;
+        }
+
+        public static string Log(string exe)
+        {
+            string log = Path.Combine(Path.GetDirectoryName(exe)!, "UlaaUpdateAssistant.log");
+            return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
+        }
+
+        public static void WaitFor(Func<bool> condition, string what, int timeoutSeconds = 90)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < timeoutSeconds, "Timed out waiting for " + what);
+                Thread.Sleep(250);
+            }
+        }
+
+        public static void WaitForLog(string exe, string text, int timeoutSeconds = 90)
+        {
+            WaitFor(() => Log(exe).Contains(text), $"'{text}' in the log:\n{Log(exe)}", timeoutSeconds);
+        }
+
+        // A value of the world's registry as Mono keeps it (a values.xml per key, lower-cased key names).
+        public string? Reg(bool machine, string subKey, string name)
+        {
+            string root = machine ? Path.Combine(Dir, "machine-registry", "LocalMachine") : Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser");
+            string file = Path.Combine(new[] { root }.Concat(subKey.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());
+            return File.Exists(file)
+                ? XDocument.Load(file).Root!.Elements("value").FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value
+                : null;
+        }
+
+        public void SetReg(bool machine, string subKey, string name, string value, string type = "string")
+        {
+            string root = machine ? Path.Combine(Dir, "machine-registry", "LocalMachine") : Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser");
+            string dir = Path.Combine(new[] { root }.Concat(subKey.ToLowerInvariant().Split('\\')).ToArray());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"), $"<values><value name=\"{name}\" type=\"{type}\">{value}</value></values>");
+        }
+
+        // The stand-in Task Scheduler's record of a task (JSON), or null when there is no such task.
+        public string? Task(string name)
+        {
+            string file = Path.Combine(Dir, "tasks", name + ".json");
+            return File.Exists(file) ? File.ReadAllText(file) : null;
+        }
+
+        // Clicks at a fraction of the window's size (no window manager: the window is where Xvfb put it).
+        public void Click(string windowName, double x, double y)
+        {
+            string id = Xdotool($"search --sync --onlyvisible --name \"{windowName}\"").Split('\n')[0];
+            var geometry = Xdotool($"getwindowgeometry --shell {id}").Split('\n').Where(l => l.Contains('='))
+                .ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+            Xdotool($"mousemove {geometry["X"] + (int)(geometry["WIDTH"] * x)} {geometry["Y"] + (int)(geometry["HEIGHT"] * y)} click 1");
+        }
+
+        private string Xdotool(string args)
+        {
+            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["DISPLAY"] = env["DISPLAY"];
+            using var process = Process.Start(psi)!;
+            string output = process.StandardOutput.ReadToEnd().Trim();
+            process.WaitForExit();
+            return output;
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in started)
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
+                process.Dispose();
+            }
+            Sh("down");
+            Directory.Delete(Dir, true);
+        }
+    }
+}
