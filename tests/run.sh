@@ -4,7 +4,9 @@ set -u
 cd "$(dirname "$0")/.."
 dotnet build src -o out -nologo -v q || exit 1
 dotnet build tests -o out/tests -nologo -v q || exit 1
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# The tests build the program too (offline build, self-update): keep the packages where the build put them.
+export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_NOLOGO=1
+runner="$NUGET_PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 results="$(mktemp)"
 own="$(mktemp -d)"
 trap 'rm -rf "$results" "$own"' EXIT
