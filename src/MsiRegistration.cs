@@ -62,7 +62,7 @@ namespace UlaaUpdateAssistant
 
             try
             {
-                using RegistryKey hive = OpenHive(isSystemLevel);
+                using RegistryKey hive = Utils.OpenHive(isSystemLevel);
                 if (!isSystemLevel)
                 {
                     using RegistryKey? userEntry = hive.OpenSubKey(Constants.UserLevelArpKeyPath, true);
@@ -88,7 +88,7 @@ namespace UlaaUpdateAssistant
         {
             try
             {
-                using RegistryKey hive = OpenHive(isSystemLevel);
+                using RegistryKey hive = Utils.OpenHive(isSystemLevel);
                 string upgradeCodesPath = isSystemLevel
                     ? @"SOFTWARE\Classes\Installer\UpgradeCodes\"
                     : @"Software\Microsoft\Installer\UpgradeCodes\";
@@ -226,13 +226,6 @@ namespace UlaaUpdateAssistant
             {
                 Program.Log("Error removing orphan Add/Remove Programs entries: " + ex.Message);
             }
-        }
-
-        private static RegistryKey OpenHive(bool isSystemLevel)
-        {
-            return isSystemLevel
-                ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                : Registry.CurrentUser;
         }
 
         // Names of the Uninstall\{ProductCode} subkeys whose DisplayName and Publisher are ours.
