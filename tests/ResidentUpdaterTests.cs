@@ -1,0 +1,122 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+    // The resident updater: the installed exe that the MSI pass's task "Ulaa Updater User Level" runs in the
+    // background. ULAA_UPDATE_INTERVAL=1 reaches it through the task (it inherits the env of the schtasks /Run caller).
+    public class ResidentUpdaterTests
+    {
+        private const string MsiPass = "--msi-install --user-level --msi-product-code={11111111-2222-3333-4444-555555555555}";
+        private const string UpdaterStart = "Starting app with arguments: --install --background --user-level";
+        private const string TaskName = "Ulaa Updater User Level";
+
+        // The MSI pass installs Ulaa 1.1.0 and runs the task; returns once the task's updater has started.
+        private static void InstallAndStartUpdater(World world)
+        {
+            var pass = world.Start(world.Exe, MsiPass, new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" });
+            Assert.True(pass.WaitForExit(120_000), "The MSI pass did not finish:\n" + World.Log(world.Exe));
+            Assert.Equal(0, pass.ExitCode);
+            WaitForUpdaterLog(world, UpdaterStart);
+        }
+
+        // What the task's updater logged, from `from` on (its log starts with a copy of the MSI pass's).
+        private static string UpdaterLog(World world, int from = 0)
+        {
+            string log = World.Log(world.InstalledExe);
+            int start = log.IndexOf(UpdaterStart, StringComparison.Ordinal);
+            return start < 0 ? string.Empty : log.Substring(Math.Max(start, from));
+        }
+
+        // A cycle is a minute: waits up to 150 s.
+        private static void WaitForUpdaterLog(World world, string text, int from = 0)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!UpdaterLog(world, from).Contains(text))
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < 150, $"No '{text}' in the updater's log:\n{World.Log(world.InstalledExe)}");
+                Thread.Sleep(250);
+            }
+        }
+
+        private static int TaskPid(World world) => int.Parse(Regex.Match(world.Task(TaskName)!, "\"pid\": (\\d+)").Groups[1].Value);
+
+        private static bool Alive(int pid)
+        {
+            try { return File.ReadAllText($"/proc/{pid}/stat").Split(')').Last().Trim()[0] != 'Z'; }
+            catch (IOException) { return false; }
+        }
+
+        [Fact]
+        public void UpdaterShowsItsTrayAndInstallsANewerUlaaOnTheNextCycle()
+        {
+            using var world = new World();
+            InstallAndStartUpdater(world);
+            WaitForUpdaterLog(world, "Ulaa is up to date");
+
+            // Mono docks a tray icon only where a tray manager owns _NET_SYSTEM_TRAY_S0, which Xvfb has none of:
+            // the tray is seen in the line the constructor logs after SetTrayIcon, and in the process staying up.
+            Assert.Contains("Running in background", UpdaterLog(world));
+            Assert.Contains("Ulaa Update Interval: 1 minute(s)", UpdaterLog(world));
+            Assert.Contains(world.InstalledExe + "\\\" --install --background --user-level", world.Task(TaskName));
+            Assert.True(Alive(TaskPid(world)));
+
+            int published = World.Log(world.InstalledExe).Length;
+            world.Sh("publish-ulaa", "1.2.0");
+            WaitForUpdaterLog(world, "Version entry 1.2.0 added to the Current User Ulaa browser registry", published);
+
+            Assert.Contains("Installing the latest version 1.2.0 of ulaa", UpdaterLog(world, published));
+            Assert.Equal("1.2.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
+            Assert.True(File.Exists(Path.Combine(world.InstallDir, "131.0.6778.86", "Installer", "setup.exe")));
+            Assert.True(Alive(TaskPid(world)));
+        }
+
+        [Fact]
+        public void UpdaterInstallsNothingWhenPolicyDisablesAutoUpdate()
+        {
+            using var world = new World();
+            world.SetReg(true, @"SOFTWARE\Policies\Evdeza\Ulaa\UpdateAssistant", "DisableAutoUpdate", "1", "int");
+            InstallAndStartUpdater(world);
+
+            int published = World.Log(world.InstalledExe).Length;
+            world.Sh("publish-ulaa", "1.2.0");
+            WaitForUpdaterLog(world, "Auto update is disabled. Skipping update cycle.", published);
+
+            Assert.Contains("Auto Update Disabled by policy: True", UpdaterLog(world));
+            Assert.DoesNotContain("Installing the latest version", UpdaterLog(world));
+            Assert.Equal("1.1.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
+            Assert.False(Directory.Exists(Path.Combine(world.InstallDir, "131.0.6778.86")));
+        }
+
+        [Fact]
+        public void UpdaterReplacesItselfWithANewerSignedUpdater()
+        {
+            using var world = new World();
+            string build = Path.Combine(world.Dir, "updater-2.0.1"), signed = Path.Combine(world.Dir, "UlaaUpdateAssistant-2.0.1.exe");
+            var psi = new ProcessStartInfo("dotnet", $"build \"{Path.Combine(World.Repo, "src")}\" -o \"{build}\" -p:Version=2.0.1 " +
+                $"-p:IntermediateOutputPath=\"{build}/obj/\" --no-restore -nodeReuse:false -p:UseSharedCompilation=false -nologo -v q")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var dotnet = Process.Start(psi)!)
+            {
+                string output = dotnet.StandardOutput.ReadToEnd();
+                dotnet.WaitForExit();
+                Assert.True(dotnet.ExitCode == 0, "dotnet build: " + output);
+            }
+            world.Sh("sign", Path.Combine(build, "UlaaUpdateAssistant.exe"), signed);
+            InstallAndStartUpdater(world);
+            int pid = TaskPid(world);
+
+            world.Sh("publish-updater", signed, "2.0.1");
+            WaitForUpdaterLog(world, "Ulaa Updater Updated successfully...");
+            World.WaitFor(() => !Alive(pid), "the updater to exit");
+
+            Assert.Equal("2.0.1.0", FileVersionInfo.GetVersionInfo(world.InstalledExe).FileVersion);
+            string old = Path.Combine(Path.GetDirectoryName(world.InstalledExe)!, "old_UlaaUpdateAssistant.exe");
+            Assert.StartsWith(World.UpdaterVersion, FileVersionInfo.GetVersionInfo(old).FileVersion);
+            Assert.Equal("2.0.1", world.Reg(false, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\UlaaUpdateAssistant", "DisplayVersion"));
+            // The restart goes through cmd.exe, which Linux lacks: it is only logged.
+            Assert.Contains("Error starting deferred command", UpdaterLog(world));
+        }
+    }
+}
