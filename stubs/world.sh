@@ -53,6 +53,11 @@ extendedKeyUsage=codeSigning"
   [ "$W/libwintrust.so" -nt "$STUBS/wintrust.c" ] || gcc -shared -fPIC -O2 -DWORLD_CA="\"$W/ca.pem\"" \
     -o "$W/libwintrust.so" "$STUBS/wintrust.c"
   echo "<configuration><dllmap dll=\"wintrust.dll\" target=\"$W/libwintrust.so\"/></configuration>" > "$W/home/.mono/config"
+  # Mono's WinForms mend (x11fix.c), mapped through a Mono config folder of the world's own
+  [ "$W/libx11fix.so" -nt "$STUBS/x11fix.c" ] || gcc -shared -fPIC -O2 -o "$W/libx11fix.so" "$STUBS/x11fix.c" -l:libX11.so.6
+  mkdir -p "$W/etc" && cp -r /etc/mono "$W/etc/" && mkdir -p "$W/etc/mono/assemblies/System.Windows.Forms"
+  echo "<configuration><dllmap dll=\"libX11\" target=\"libX11.so.6\"><dllentry dll=\"$W/libx11fix.so\" name=\"XSetLocaleModifiers\" target=\"ulaa_XSetLocaleModifiers\"/></dllmap></configuration>" \
+    > "$W/etc/mono/assemblies/System.Windows.Forms/System.Windows.Forms.config"
   # mini installers
   for v in 1.1.0 1.2.0; do
     local c; c=$(chromium_of "$v"); local exe=$W/build/ulaa-$v-mini_installer.exe
@@ -83,7 +88,7 @@ extendedKeyUsage=codeSigning"
   curl -sf --cacert "$W/ca.pem" -o /dev/null "$URL/release/win/release-manifest.json" \
     || { echo "update server does not answer, see $W/server.log" >&2; exit 1; }
   printf '%s\n' "HOME=$W/home" "MONO_REGISTRY_PATH=$W/machine-registry" "DISPLAY=$(cat "$W/display")" \
-    MONO_WINFORMS_XIM_STYLE=disabled "PATH=$STUBS/bin:$PATH" "WORLD_DIR=$W" > "$W/env"
+    MONO_WINFORMS_XIM_STYLE=disabled "MONO_CFG_DIR=$W/etc" "PATH=$STUBS/bin:$PATH" "WORLD_DIR=$W" > "$W/env"
   echo "world up in $W (set -a; . $W/env; set +a)"
 }
 

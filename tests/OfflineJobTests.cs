@@ -9,15 +9,8 @@ namespace Tests
         private static World OfflineWorld()
         {
             var world = new World();
-            string output = Path.Combine(world.Dir, "offline");
             string installer = Path.Combine(world.Dir, "www", "files", "ulaa-1.1.0-mini_installer.exe");
-            var build = Process.Start(new ProcessStartInfo("dotnet",
-                $"build \"{Path.Combine(World.Repo, "src")}\" -o \"{output}\" -p:OfflineInstaller=\"{installer}\" -p:OfflineVersion=1.1.0 -nologo -v q")
-            { UseShellExecute = false, RedirectStandardOutput = true })!;
-            string buildOutput = build.StandardOutput.ReadToEnd();
-            build.WaitForExit();
-            Assert.True(build.ExitCode == 0, buildOutput);
-            File.Copy(Path.Combine(output, "UlaaUpdateAssistant.exe"), world.Exe, true);
+            File.Copy(world.Build("offline", $"-p:OfflineInstaller=\"{installer}\" -p:OfflineVersion=1.1.0"), world.Exe, true);
             return world;
         }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -32,20 +31,7 @@ namespace Tests
         // A cycle is a minute: waits up to 150 s.
         private static void WaitForUpdaterLog(World world, string text, int from = 0)
         {
-            var watch = Stopwatch.StartNew();
-            while (!UpdaterLog(world, from).Contains(text))
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < 150, $"No '{text}' in the updater's log:\n{World.Log(world.InstalledExe)}");
-                Thread.Sleep(250);
-            }
-        }
-
-        private static int TaskPid(World world) => int.Parse(Regex.Match(world.Task(TaskName)!, "\"pid\": (\\d+)").Groups[1].Value);
-
-        private static bool Alive(int pid)
-        {
-            try { return File.ReadAllText($"/proc/{pid}/stat").Split(')').Last().Trim()[0] != 'Z'; }
-            catch (IOException) { return false; }
+            World.WaitFor(() => UpdaterLog(world, from).Contains(text), () => $"'{text}' in the updater's log:\n{World.Log(world.InstalledExe)}", 150);
         }
 
         [Fact]
@@ -60,7 +46,7 @@ namespace Tests
             Assert.Contains("Running in background", UpdaterLog(world));
             Assert.Contains("Ulaa Update Interval: 1 minute(s)", UpdaterLog(world));
             Assert.Contains(world.InstalledExe + "\\\" --install --background --user-level", world.Task(TaskName));
-            Assert.True(Alive(TaskPid(world)));
+            Assert.True(World.Alive(world.TaskPid(TaskName)));
 
             int published = World.Log(world.InstalledExe).Length;
             world.Sh("publish-ulaa", "1.2.0");
@@ -69,7 +55,7 @@ namespace Tests
             Assert.Contains("Installing the latest version 1.2.0 of ulaa", UpdaterLog(world, published));
             Assert.Equal("1.2.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
             Assert.True(File.Exists(Path.Combine(world.InstallDir, "131.0.6778.86", "Installer", "setup.exe")));
-            Assert.True(Alive(TaskPid(world)));
+            Assert.True(World.Alive(world.TaskPid(TaskName)));
         }
 
         [Fact]
@@ -93,23 +79,14 @@ namespace Tests
         public void UpdaterReplacesItselfWithANewerSignedUpdater()
         {
             using var world = new World();
-            string build = Path.Combine(world.Dir, "updater-2.0.1"), signed = Path.Combine(world.Dir, "UlaaUpdateAssistant-2.0.1.exe");
-            var psi = new ProcessStartInfo("dotnet", $"build \"{Path.Combine(World.Repo, "src")}\" -o \"{build}\" -p:Version=2.0.1 " +
-                $"-p:IntermediateOutputPath=\"{build}/obj/\" --no-restore -nodeReuse:false -p:UseSharedCompilation=false -nologo -v q")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var dotnet = Process.Start(psi)!)
-            {
-                string output = dotnet.StandardOutput.ReadToEnd();
-                dotnet.WaitForExit();
-                Assert.True(dotnet.ExitCode == 0, "dotnet build: " + output);
-            }
-            world.Sh("sign", Path.Combine(build, "UlaaUpdateAssistant.exe"), signed);
+            string signed = Path.Combine(world.Dir, "UlaaUpdateAssistant-2.0.1.exe");
+            world.Sh("sign", world.Build("updater-2.0.1", "-p:Version=2.0.1"), signed);
             InstallAndStartUpdater(world);
-            int pid = TaskPid(world);
+            int pid = world.TaskPid(TaskName);
 
             world.Sh("publish-updater", signed, "2.0.1");
             WaitForUpdaterLog(world, "Ulaa Updater Updated successfully...");
-            World.WaitFor(() => !Alive(pid), "the updater to exit");
+            World.WaitFor(() => !World.Alive(pid), () => "the updater to exit");
 
             Assert.Equal("2.0.1.0", FileVersionInfo.GetVersionInfo(world.InstalledExe).FileVersion);
             string old = Path.Combine(Path.GetDirectoryName(world.InstalledExe)!, "old_UlaaUpdateAssistant.exe");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -68,19 +69,45 @@ namespace Tests
             return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
         }
 
-        public static void WaitFor(Func<bool> condition, string what, int timeoutSeconds = 90)
+        public static void WaitFor(Func<bool> condition, Func<string> what, int timeoutSeconds = 90)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed.TotalSeconds < timeoutSeconds, "Timed out waiting for " + what);
+                Assert.True(watch.Elapsed.TotalSeconds < timeoutSeconds, "Timed out waiting for " + what());
                 Thread.Sleep(250);
             }
         }
 
         public static void WaitForLog(string exe, string text, int timeoutSeconds = 90)
         {
-            WaitFor(() => Log(exe).Contains(text), $"'{text}' in the log:\n{Log(exe)}", timeoutSeconds);
+            WaitFor(() => Log(exe).Contains(text), () => $"'{text}' in the log:\n{Log(exe)}", timeoutSeconds);
+        }
+
+        public static bool Alive(int pid)
+        {
+            try
+            {
+                return pid > 0 && File.ReadAllText($"/proc/{pid}/stat").Split(')').Last().Trim()[0] != 'Z';
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
+        // Builds src/ with these MSBuild properties into Dir/name (obj/ there too) and returns the exe.
+        public string Build(string name, string properties)
+        {
+            string output = Path.Combine(Dir, name);
+            var psi = new ProcessStartInfo("dotnet", $"build \"{Path.Combine(Repo, "src")}\" -o \"{output}\" {properties} " +
+                $"-p:IntermediateOutputPath=\"{output}/obj/\" --no-restore -nodeReuse:false -p:UseSharedCompilation=false -nologo -v q")
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            using var dotnet = Process.Start(psi)!;
+            string buildOutput = dotnet.StandardOutput.ReadToEnd();
+            dotnet.WaitForExit();
+            Assert.True(dotnet.ExitCode == 0, "dotnet build: " + buildOutput);
+            return Path.Combine(output, "UlaaUpdateAssistant.exe");
         }
 
         // A value of the world's registry as Mono keeps it (a values.xml per key, lower-cased key names).
@@ -108,6 +135,13 @@ namespace Tests
             return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
+        // The pid the stand-in Task Scheduler recorded for the task's last run (0: none).
+        public int TaskPid(string name)
+        {
+            var match = Regex.Match(Task(name) ?? "", "\"pid\": (\\d+)");
+            return match.Success ? int.Parse(match.Groups[1].Value) : 0;
+        }
+
         // Clicks at a fraction of the window's size (no window manager: the window is where Xvfb put it).
         public void Click(string windowName, double x, double y)
         {
@@ -119,7 +153,7 @@ namespace Tests
 
         private string Xdotool(string args)
         {
-            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("timeout", "60 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["DISPLAY"] = env["DISPLAY"];
             using var process = Process.Start(psi)!;
             string output = process.StandardOutput.ReadToEnd().Trim();
