@@ -5,9 +5,6 @@ namespace Tests
     // The install jobs, run as a user runs them in the stand-in world.
     public class InstallJobTests
     {
-        private const string ProductCode = "{11111111-2222-3333-4444-555555555555}";
-        private const string MsiPass = "--msi-install --user-level --msi-product-code=" + ProductCode;
-
         private static void AssertBrowserInstalled(World world)
         {
             Assert.True(File.Exists(Path.Combine(world.InstallDir, "ulaa.exe")));
@@ -25,11 +22,11 @@ namespace Tests
         {
             using var world = new World();
 
-            Assert.Equal(0, world.Run(world.Exe, MsiPass));
+            Assert.Equal(0, world.Run(world.Exe, World.MsiPass));
 
             AssertBrowserInstalled(world);
             Assert.Equal("upto date", world.Reg(true, @"Software\Evdeza\Ulaa\UpdateAssistant", "InstallationStatus"));
-            Assert.Equal("MsiExec.exe /X" + ProductCode,
+            Assert.Equal("MsiExec.exe /X" + World.ProductCode,
                 world.Reg(false, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\UlaaUpdateAssistant", "UninstallString"));
         }
 
@@ -41,7 +38,7 @@ namespace Tests
             using var world = new World();
             world.Sh("publish-ulaa", "1.1.0", servedInstaller);
 
-            Assert.Equal(1, world.Run(world.Exe, MsiPass));
+            Assert.Equal(1, world.Run(world.Exe, World.MsiPass));
 
             Assert.False(File.Exists(Path.Combine(world.InstallDir, "ulaa.exe")));
             Assert.Equal("error", world.Reg(true, @"Software\Evdeza\Ulaa\UpdateAssistant", "InstallationStatus"));
@@ -52,10 +49,10 @@ namespace Tests
         public void MsiPassLeavesAnUpToDateBrowserAlone()
         {
             using var world = new World();
-            Assert.Equal(0, world.Run(world.Exe, MsiPass));
+            Assert.Equal(0, world.Run(world.Exe, World.MsiPass));
             File.Delete(Path.Combine(world.Dir, "run", "UlaaUpdateAssistant.log"));
 
-            Assert.Equal(0, world.Run(world.Exe, MsiPass));
+            Assert.Equal(0, world.Run(world.Exe, World.MsiPass));
 
             string log = World.Log(world.Exe);
             Assert.Contains("Ulaa is up to date", log);

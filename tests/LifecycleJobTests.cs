@@ -7,7 +7,6 @@ namespace Tests
     public class LifecycleJobTests
     {
         private const string UserTask = "Ulaa Updater User Level";
-        private const string MsiPass = "--msi-install --user-level --msi-product-code={11111111-2222-3333-4444-555555555555}";
 
         // The MSI pass, then the user task's updater running in the background (past its window system's start).
         private static World Installed()
@@ -15,7 +14,7 @@ namespace Tests
             var world = new World();
             try
             {
-                Assert.Equal(0, world.Run(world.Exe, MsiPass));
+                Assert.Equal(0, world.Run(world.Exe, World.MsiPass));
                 int pid = world.TaskPid(UserTask);
                 World.WaitFor(() => !World.Alive(pid) || World.Log(world.InstalledExe).Contains("Running in User Level" + Environment.NewLine), () => "the task's updater");
                 Assert.True(World.Alive(pid), "the user task's updater runs:\n" + World.Log(world.InstalledExe));

@@ -7,14 +7,13 @@ namespace Tests
     // background. ULAA_UPDATE_INTERVAL=1 reaches it through the task (it inherits the env of the schtasks /Run caller).
     public class ResidentUpdaterTests
     {
-        private const string MsiPass = "--msi-install --user-level --msi-product-code={11111111-2222-3333-4444-555555555555}";
         private const string UpdaterStart = "Starting app with arguments: --install --background --user-level";
         private const string TaskName = "Ulaa Updater User Level";
 
         // The MSI pass installs Ulaa 1.1.0 and runs the task; returns once the task's updater has started.
         private static void InstallAndStartUpdater(World world)
         {
-            var pass = world.Start(world.Exe, MsiPass, new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" });
+            var pass = world.Start(world.Exe, World.MsiPass, new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" });
             Assert.True(pass.WaitForExit(120_000), "The MSI pass did not finish:\n" + World.Log(world.Exe));
             Assert.Equal(0, pass.ExitCode);
             WaitForUpdaterLog(world, UpdaterStart);

@@ -9,6 +9,8 @@ namespace Tests
     // Xvfb, the built exe copied into Dir/run. Dispose ends every process the test and the world started.
     sealed class World : IDisposable
     {
+        public const string ProductCode = "{11111111-2222-3333-4444-555555555555}";
+        public const string MsiPass = "--msi-install --user-level --msi-product-code=" + ProductCode;
         public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         public static readonly string BuiltExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UlaaUpdateAssistant.exe");
         public static readonly string UpdaterVersion = FileVersionInfo.GetVersionInfo(BuiltExe).FileVersion!.Substring(0, 5);
