@@ -152,5 +152,42 @@ namespace Tests
             Assert.Throws<TimeoutException>(() =>
                 Utils.RunExecutable("/bin/sh", new[] { "-c", "exec sleep 30" }, false, timeout: TimeSpan.FromMilliseconds(300)));
         }
+
+        [Fact]
+        public void MsiProductsAreFoundUnderTheirPackedCodes()
+        {
+            const string product = "{12345678-9ABC-DEF0-1234-56789ABCDEF0}", packedProduct = "87654321CBA90FED21436587A9CBED0F";
+            const string orphan = "{0FEDCBA9-8765-4321-0FED-CBA987654321}", uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+            const string exe = "/opt/Ulaa/UlaaUpdateAssistant/UlaaUpdateAssistant.exe";
+            // A per-user product of our upgrade code {AB4CFF37-DBE3-4754-8D26-88986FDAA026} follows the self-updated binary.
+            using (var upgrade = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Installer\UpgradeCodes\73FFC4BA3EBD4574D8628889F6AD0A62"))
+            {
+                upgrade.SetValue(packedProduct, "");
+            }
+            Registry.CurrentUser.CreateSubKey(uninstall + product).Dispose();
+
+            MsiRegistration.ReconcileLegacyProducts(false, exe, "2.0.1");
+
+            using (var entry = Registry.CurrentUser.OpenSubKey(uninstall + product)!)
+            {
+                Assert.Equal("2.0.1", entry.GetValue("DisplayVersion"));
+                Assert.Equal(exe, entry.GetValue("DisplayIcon"));
+            }
+
+            // Our per-machine entries stay only while Windows Installer knows their product.
+            using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            foreach (string code in new[] { product, orphan })
+            {
+                using var entry = hklm.CreateSubKey(uninstall + code);
+                entry.SetValue("DisplayName", Constants.MsiProductDisplayName);
+                entry.SetValue("Publisher", Constants.MsiManufacturer);
+            }
+            hklm.CreateSubKey(@"SOFTWARE\Classes\Installer\Products\" + packedProduct).Dispose();
+
+            MsiRegistration.RemoveOrphanArpEntries();
+
+            Assert.NotNull(hklm.OpenSubKey(uninstall + product));
+            Assert.Null(hklm.OpenSubKey(uninstall + orphan));
+        }
     }
 }
