@@ -15,9 +15,7 @@ namespace Tests
             try
             {
                 Assert.Equal(0, world.Run(world.Exe, World.MsiPass));
-                int pid = world.TaskPid(UserTask);
-                World.WaitFor(() => !World.Alive(pid) || World.Log(world.InstalledExe).Contains("Running in User Level" + Environment.NewLine), () => "the task's updater");
-                Assert.True(World.Alive(pid), "the user task's updater runs:\n" + World.Log(world.InstalledExe));
+                world.WaitForTaskUpdater(UserTask);
                 return world;
             }
             catch

@@ -13,10 +13,11 @@ namespace Tests
         // The MSI pass installs Ulaa 1.1.0 and runs the task; returns once the task's updater has started.
         private static void InstallAndStartUpdater(World world)
         {
-            var pass = world.Start(world.Exe, World.MsiPass, new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" });
+            var interval = new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" };
+            var pass = world.Start(world.Exe, World.MsiPass, interval);
             Assert.True(pass.WaitForExit(120_000), "The MSI pass did not finish:\n" + World.Log(world.Exe));
             Assert.Equal(0, pass.ExitCode);
-            WaitForUpdaterLog(world, UpdaterStart);
+            world.WaitForTaskUpdater(TaskName, interval);
         }
 
         // What the task's updater logged, from `from` on (its log starts with a copy of the MSI pass's).

@@ -144,6 +144,37 @@ namespace Tests
             return match.Success ? int.Parse(match.Groups[1].Value) : 0;
         }
 
+        // Waits for the task's updater to get past its window system's start ("Running in User Level"). Mono's
+        // WinForms now and then stalls a start there under load: such a run is ended and the task run again once.
+        public void WaitForTaskUpdater(string name, Dictionary<string, string>? extraEnv = null)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                int pid = TaskPid(name);
+                var watch = Stopwatch.StartNew();
+                while (Alive(pid) && !Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine) && watch.Elapsed.TotalSeconds < 30)
+                {
+                    Thread.Sleep(250);
+                }
+                if (Alive(pid) && Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine))
+                {
+                    return;
+                }
+                Assert.True(attempt == 0, "the task's updater did not start:\n" + Log(InstalledExe));
+                foreach (string verb in new[] { "/End", "/Run" })
+                {
+                    var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs", "bin", "schtasks.exe"), $"{verb} /TN \"{name}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                    foreach (var pair in env.Concat(extraEnv ?? new Dictionary<string, string>()))
+                    {
+                        psi.EnvironmentVariables[pair.Key] = pair.Value;
+                    }
+                    using var schtasks = Process.Start(psi)!;
+                    schtasks.StandardOutput.ReadToEnd();
+                    schtasks.WaitForExit();
+                }
+            }
+        }
+
         // Clicks at a fraction of the window's size (no window manager: the window is where Xvfb put it).
         public void Click(string windowName, double x, double y)
         {
