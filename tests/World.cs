@@ -22,7 +22,7 @@ namespace Tests
         private readonly Dictionary<string, string> env = new Dictionary<string, string>();
         private readonly List<Process> started = new List<Process>();
 
-        public World(string? exe = null)
+        public World()
         {
             Sh("up");
             foreach (string line in File.ReadAllLines(Path.Combine(Dir, "env")))
@@ -30,7 +30,7 @@ namespace Tests
                 env[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Exe)!);
-            File.Copy(exe ?? BuiltExe, Exe);
+            File.Copy(BuiltExe, Exe);
             Sh("publish-updater", BuiltExe, UpdaterVersion);
         }
 
@@ -48,13 +48,19 @@ namespace Tests
         public Process Start(string exe, string args, Dictionary<string, string>? extraEnv = null)
         {
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false, WorkingDirectory = Path.Combine(Dir, "run") };
+            var process = Process.Start(InWorld(psi, extraEnv))!;
+            started.Add(process);
+            return process;
+        }
+
+        // The world's environment (and extraEnv) for a process to start.
+        private ProcessStartInfo InWorld(ProcessStartInfo psi, Dictionary<string, string>? extraEnv)
+        {
             foreach (var pair in env.Concat(extraEnv ?? new Dictionary<string, string>()))
             {
                 psi.EnvironmentVariables[pair.Key] = pair.Value;
             }
-            var process = Process.Start(psi)!;
-            started.Add(process);
-            return process;
+            return psi;
         }
 
         // Runs the exe to its end and returns its exit code.
@@ -115,8 +121,7 @@ namespace Tests
         // A value of the world's registry as Mono keeps it (a values.xml per key, lower-cased key names).
         public string? Reg(bool machine, string subKey, string name)
         {
-            string root = machine ? Path.Combine(Dir, "machine-registry", "LocalMachine") : Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser");
-            string file = Path.Combine(new[] { root }.Concat(subKey.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());
+            string file = Path.Combine(RegDir(machine, subKey), "values.xml");
             return File.Exists(file)
                 ? XDocument.Load(file).Root!.Elements("value").FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value
                 : null;
@@ -124,10 +129,15 @@ namespace Tests
 
         public void SetReg(bool machine, string subKey, string name, string value, string type = "string")
         {
-            string root = machine ? Path.Combine(Dir, "machine-registry", "LocalMachine") : Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser");
-            string dir = Path.Combine(new[] { root }.Concat(subKey.ToLowerInvariant().Split('\\')).ToArray());
+            string dir = RegDir(machine, subKey);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "values.xml"), $"<values><value name=\"{name}\" type=\"{type}\">{value}</value></values>");
+        }
+
+        private string RegDir(bool machine, string subKey)
+        {
+            string root = machine ? Path.Combine(Dir, "machine-registry", "LocalMachine") : Path.Combine(Dir, "home", ".mono", "registry", "CurrentUser");
+            return Path.Combine(new[] { root }.Concat(subKey.ToLowerInvariant().Split('\\')).ToArray());
         }
 
         // The stand-in Task Scheduler's record of a task (JSON), or null when there is no such task.
@@ -151,12 +161,13 @@ namespace Tests
             for (int attempt = 0; ; attempt++)
             {
                 int pid = TaskPid(name);
+                bool started = false;
                 var watch = Stopwatch.StartNew();
-                while (Alive(pid) && !Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine) && watch.Elapsed.TotalSeconds < 30)
+                while (Alive(pid) && !(started = Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine)) && watch.Elapsed.TotalSeconds < 30)
                 {
                     Thread.Sleep(250);
                 }
-                if (Alive(pid) && Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine))
+                if (started && Alive(pid))
                 {
                     return;
                 }
@@ -164,11 +175,7 @@ namespace Tests
                 foreach (string verb in new[] { "/End", "/Run" })
                 {
                     var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs", "bin", "schtasks.exe"), $"{verb} /TN \"{name}\"") { UseShellExecute = false, RedirectStandardOutput = true };
-                    foreach (var pair in env.Concat(extraEnv ?? new Dictionary<string, string>()))
-                    {
-                        psi.EnvironmentVariables[pair.Key] = pair.Value;
-                    }
-                    using var schtasks = Process.Start(psi)!;
+                    using var schtasks = Process.Start(InWorld(psi, extraEnv))!;
                     schtasks.StandardOutput.ReadToEnd();
                     schtasks.WaitForExit();
                 }
