@@ -341,7 +341,7 @@ public partial class UlaaUpdateAssistant : Form
 				bool isMsiDrivenInstall = Program.IsMsiDrivenInstall;
 				Program.Log($"Browser version from registry for {(isSystemLevel ? "system" : "user")} level: {currentUlaaVersion}, isFreshInstall: {isFreshInstall}, isMsiDrivenInstall: {isMsiDrivenInstall}");
 
-				if (!isAutoUpdateDisabledByPolicy || isFreshInstall || isMsiDrivenInstall)
+				if ((!isAutoUpdateDisabledByPolicy && autoUpdateEnabled) || isFreshInstall || isMsiDrivenInstall)
 				{
 					try
 					{

@@ -9,15 +9,15 @@ namespace Tests
     {
         private const string UpdaterStart = "Starting app with arguments: --install --background --user-level";
         private const string TaskName = "Ulaa Updater User Level";
+        private static readonly Dictionary<string, string> Interval = new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" };
 
         // The MSI pass installs Ulaa 1.1.0 and runs the task; returns once the task's updater has started.
         private static void InstallAndStartUpdater(World world)
         {
-            var interval = new Dictionary<string, string> { ["ULAA_UPDATE_INTERVAL"] = "1" };
-            var pass = world.Start(world.Exe, World.MsiPass, interval);
+            var pass = world.Start(world.Exe, World.MsiPass, Interval);
             Assert.True(pass.WaitForExit(120_000), "The MSI pass did not finish:\n" + World.Log(world.Exe));
             Assert.Equal(0, pass.ExitCode);
-            world.WaitForTaskUpdater(TaskName, interval);
+            world.WaitForTaskUpdater(TaskName, Interval);
         }
 
         // What the task's updater logged, from `from` on (its log starts with a copy of the MSI pass's).
@@ -73,6 +73,35 @@ namespace Tests
             Assert.DoesNotContain("Installing the latest version", UpdaterLog(world));
             Assert.Equal("1.1.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
             Assert.False(Directory.Exists(Path.Combine(world.InstallDir, "131.0.6778.86")));
+        }
+
+        [Fact]
+        public void UpdaterSkipsCyclesWhileAutoupdateIsUncheckedInItsTrayMenu()
+        {
+            using var world = new World();
+            InstallAndStartUpdater(world);
+            // The tray manager comes after the MSI pass; the task's updater is run again to dock its icon.
+            world.StartTray();
+            int rerun = World.Log(world.InstalledExe).Length;
+            world.RunTaskAgain(TaskName, Interval);
+            world.WaitForTaskUpdater(TaskName, Interval, rerun);
+            WaitForUpdaterLog(world, "Ulaa is up to date", rerun);
+
+            // Autoupdate is the menu's third item, under two status lines.
+            world.ClickTrayMenu(60, 57);
+            WaitForUpdaterLog(world, "AutoUpdate Disabled", rerun);
+            int published = World.Log(world.InstalledExe).Length;
+            world.Sh("publish-ulaa", "1.2.0");
+            WaitForUpdaterLog(world, "Auto update is disabled. Skipping update cycle.", published);
+
+            Assert.Contains("Auto Update Disabled by policy: False", UpdaterLog(world, published));
+            Assert.DoesNotContain("Installing the latest version", UpdaterLog(world, published));
+            Assert.Equal("1.1.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
+
+            world.ClickTrayMenu(60, 57);
+            WaitForUpdaterLog(world, "Autoupdate enabled", published);
+            WaitForUpdaterLog(world, "Version entry 1.2.0 added to the Current User Ulaa browser registry", published);
+            Assert.Equal("1.2.0", world.Reg(false, @"Software\Evdeza\Ulaa\UlaaBrowser", "Version"));
         }
 
         [Fact]

@@ -154,16 +154,17 @@ namespace Tests
             return match.Success ? int.Parse(match.Groups[1].Value) : 0;
         }
 
-        // Waits for the task's updater to get past its window system's start ("Running in User Level"). Mono's
-        // WinForms now and then stalls a start there under load: such a run is ended and the task run again once.
-        public void WaitForTaskUpdater(string name, Dictionary<string, string>? extraEnv = null)
+        // Waits for the task's updater to get past its window system's start ("Running in User Level", logged
+        // after `from`). Mono's WinForms now and then stalls a start there under load: such a run is ended and the
+        // task run again once.
+        public void WaitForTaskUpdater(string name, Dictionary<string, string>? extraEnv = null, int from = 0)
         {
             for (int attempt = 0; ; attempt++)
             {
                 int pid = TaskPid(name);
                 bool started = false;
                 var watch = Stopwatch.StartNew();
-                while (Alive(pid) && !(started = Log(InstalledExe).Contains("Running in User Level" + Environment.NewLine)) && watch.Elapsed.TotalSeconds < 30)
+                while (Alive(pid) && !(started = Log(InstalledExe).IndexOf("Running in User Level" + Environment.NewLine, from, StringComparison.Ordinal) >= 0) && watch.Elapsed.TotalSeconds < 30)
                 {
                     Thread.Sleep(250);
                 }
@@ -172,14 +173,37 @@ namespace Tests
                     return;
                 }
                 Assert.True(attempt == 0, "the task's updater did not start:\n" + Log(InstalledExe));
-                foreach (string verb in new[] { "/End", "/Run" })
-                {
-                    var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs", "bin", "schtasks.exe"), $"{verb} /TN \"{name}\"") { UseShellExecute = false, RedirectStandardOutput = true };
-                    using var schtasks = Process.Start(InWorld(psi, extraEnv))!;
-                    schtasks.StandardOutput.ReadToEnd();
-                    schtasks.WaitForExit();
-                }
+                RunTaskAgain(name, extraEnv);
             }
+        }
+
+        // Ends the task's running instance and runs the task again.
+        public void RunTaskAgain(string name, Dictionary<string, string>? extraEnv = null)
+        {
+            foreach (string verb in new[] { "/End", "/Run" })
+            {
+                var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs", "bin", "schtasks.exe"), $"{verb} /TN \"{name}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                using var schtasks = Process.Start(InWorld(psi, extraEnv))!;
+                schtasks.StandardOutput.ReadToEnd();
+                schtasks.WaitForExit();
+            }
+        }
+
+        // A tray manager (Debian's trayer) along the top edge of the world's display: the first tray icon docks
+        // at its left end, 24x24 at (1,1). Start it after the MSI pass (STANDINS.md).
+        public void StartTray()
+        {
+            var psi = new ProcessStartInfo("trayer", "--edge top --align left") { UseShellExecute = false, RedirectStandardError = true };
+            psi.EnvironmentVariables["DISPLAY"] = env["DISPLAY"];
+            started.Add(Process.Start(psi)!);
+            Xdotool("search --sync --name \"^panel$\"");
+        }
+
+        // Opens the context menu of the docked tray icon with a right click and clicks at (x, y) of the menu,
+        // which opens below and right of the pointer.
+        public void ClickTrayMenu(int x, int y)
+        {
+            Xdotool($"mousemove 13 13 click 3 sleep 2 mousemove {13 + x} {13 + y} click 1");
         }
 
         // Clicks at a fraction of the window's size (no window manager: the window is where Xvfb put it).
