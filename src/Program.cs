@@ -144,7 +144,7 @@ namespace UlaaUpdateAssistant
                     else if (silent)
                     {
                         // Handle silent installation without elevation
-                        HandleInstallationWithoutUI(true, msiInstall);
+                        HandleInstallationWithoutUI(!userLevel, msiInstall);
                     }
                     else
                     {
@@ -223,7 +223,7 @@ namespace UlaaUpdateAssistant
                         // packager makes the right (user vs device) choice.
                         throw new Exception("A system-level uninstall requires administrator rights.");
                     }
-                    AdminPrivilegeManager.ExecuteExeWithElevation(Path.Combine(Constants.SystemLevelUpdaterDirPath, "UlaaUpdateAssistant.exe"), "--uninstall");
+                    AdminPrivilegeManager.ExecuteExeWithElevation(Path.Combine(Constants.SystemLevelUpdaterDirPath, "UlaaUpdateAssistant.exe"), "--uninstall --system-level");
                     return;
                 }
 
@@ -309,6 +309,7 @@ namespace UlaaUpdateAssistant
                         catch (Exception ex)
                         {
                             Log("Error in restarting: " + ex.Message);
+                            Environment.ExitCode = 1;
                         }
                     }
                 }

@@ -88,7 +88,7 @@ namespace UlaaUpdateAssistant
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
-                throw new InvalidOperationException(process.StandardError.ReadToEnd());
+                throw new InvalidOperationException((process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd()).Trim());
             }
         }
 

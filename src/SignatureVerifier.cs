@@ -67,15 +67,12 @@ namespace UlaaUpdateAssistant
 
         #endregion
 
-        // True when the value equals the expected name, or starts with it and the next
-        // character is not a letter or digit (so "Google IncX" does not match "Google Inc").
+        // True when the value equals the expected name (so neither "Google IncX" nor
+        // "Google Inc Other" matches "Google Inc").
         internal static bool NameMatches(string value, string expected)
         {
             value = value.Trim();
-            return value.Equals(expected, StringComparison.OrdinalIgnoreCase) ||
-                   (value.StartsWith(expected, StringComparison.OrdinalIgnoreCase) &&
-                    value.Length > expected.Length &&
-                    !char.IsLetterOrDigit(value[expected.Length]));
+            return value.Equals(expected, StringComparison.OrdinalIgnoreCase);
         }
 
         // Ensures the file has a valid Authenticode signature (and, when provided,
@@ -137,7 +134,7 @@ namespace UlaaUpdateAssistant
                 return true;
             }
 
-            foreach (string part in cert.Subject.Split(','))
+            foreach (string part in cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\n'))
             {
                 string token = part.Trim();
                 if (token.StartsWith("O=", StringComparison.OrdinalIgnoreCase) &&

@@ -86,7 +86,7 @@ namespace UlaaUpdateAssistant
         // One-time SYSTEM task that restarts the updater; UpdaterService.OnStart removes it.
         public static void ScheduleAndRunRestartTask(string target, string arguments)
         {
-            RunSchtasks($"/Create /TN \"RestartUlaaUpdater\" /TR \"\\\"{target}\\\" {arguments}\" /SC ONCE /RU SYSTEM /RL HIGHEST /F");
+            RunSchtasks($"/Create /TN \"RestartUlaaUpdater\" /TR \"\\\"{target}\\\" {arguments}\" /SC ONCE /ST 00:00 /RU SYSTEM /RL HIGHEST /F");
             RunScheduledTask("RestartUlaaUpdater");
         }
 
@@ -115,11 +115,14 @@ namespace UlaaUpdateAssistant
 
             string user = LoggedInUserHelper.GetLoggedInUserName();
             string taskName = "UlaaRunAsUser_" + Guid.NewGuid().ToString("N");
-            RunSchtasks($"/Create /TN \"{taskName}\" /TR \"\\\"{exe}\\\" {args}\" /SC ONCE /RU \"{user}\" /IT /RL LIMITED /F");
+            RunSchtasks($"/Create /TN \"{taskName}\" /TR \"\\\"{exe}\\\" {args}\" /SC ONCE /ST 00:00 /RU \"{user}\" /IT /RL LIMITED /F");
             try
             {
                 RunScheduledTask(taskName);
-                while (RunSchtasks($"/Query /TN \"{taskName}\" /FO CSV /NH").Contains("\"Running\""))
+                // Until it has run (last result 267011, SCHED_S_TASK_HAS_NOT_RUN) and no longer runs or waits in the queue.
+                string state;
+                while ((state = RunSchtasks($"/Query /TN \"{taskName}\" /V /FO CSV /NH")).Contains("\"Running\"") ||
+                       state.Contains("\"Queued\"") || state.Contains("\"267011\""))
                 {
                     Thread.Sleep(1000);
                 }

@@ -28,7 +28,8 @@ namespace UlaaUpdateAssistant
                 }
 
                 // Rename new executables
-                if (File.Exists(Constants.NewUlaaExePath))
+                if (File.Exists(Constants.NewUlaaExePath) && File.Exists(Constants.NewChromeProxyExePath) &&
+                    File.Exists(Constants.UlaaExePath) && File.Exists(Constants.ChromeProxyExePath))
                 {
 
                     File.Move(Constants.UlaaExePath, Constants.OldUlaaExePath);

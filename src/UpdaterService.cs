@@ -65,8 +65,10 @@ namespace UlaaUpdateAssistant
         {
             public int CreateInstance(IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject)
             {
-                ppvObject = Marshal.GetIUnknownForObject(new T());
-                return 0; // S_OK
+                IntPtr unknown = Marshal.GetIUnknownForObject(new T());
+                int hr = Marshal.QueryInterface(unknown, ref riid, out ppvObject); // the interface the client asked for
+                Marshal.Release(unknown);
+                return hr;
             }
 
             public int LockServer(bool fLock)
@@ -132,7 +134,12 @@ namespace UlaaUpdateAssistant
 
             // Register for local server, REGCLS_MULTIPLEUSE
             Guid updaterClsid = typeof(UpdaterCom).GUID;
-            CoRegisterClassObject(ref updaterClsid, factory, CLSCTX_LOCAL_SERVER, (int)REGCLS_MULTIPLEUSE, out classObjectCookie);
+            hr = CoRegisterClassObject(ref updaterClsid, factory, CLSCTX_LOCAL_SERVER, (int)REGCLS_MULTIPLEUSE, out classObjectCookie);
+            if (hr < 0)
+            {
+                Log($"CoRegisterClassObject failed with error: 0x{hr:X}");
+                return;
+            }
             Log("Registered COM Class object.");
         }
 

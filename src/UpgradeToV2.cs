@@ -70,6 +70,7 @@ public partial class UpgradeToV2 : Form
                 Program.Log($"Elevation failed: {ex.Message}");
                 return;
             }
+            Environment.Exit(0); // the elevated copy performs the upgrade
         }
 
         // Perform installation tasks

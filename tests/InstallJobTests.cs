@@ -30,6 +30,16 @@ namespace Tests
                 world.Reg(false, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\UlaaUpdateAssistant", "UninstallString"));
         }
 
+        [Fact]
+        public void SilentInstallWithTheUserLevelFlagInstallsForTheCurrentUser()
+        {
+            using var world = new World();
+
+            Assert.Equal(0, world.Run(world.Exe, "--install --silent --user-level"));
+
+            AssertBrowserInstalled(world);
+        }
+
         [Theory]
         [InlineData("--wrong-sha")]
         [InlineData("--unsigned")]

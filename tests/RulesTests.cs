@@ -114,10 +114,10 @@ namespace Tests
         }
 
         [Fact]
-        public void SignerNameMatchesOnlyAtAWordBoundary()
+        public void SignerNameMatchesOnlyTheWholeName()
         {
-            Assert.True(SignatureVerifier.NameMatches(" Evdeza ", "Evdeza"));
-            Assert.True(SignatureVerifier.NameMatches("evdeza, Inc.", "Evdeza"));
+            Assert.True(SignatureVerifier.NameMatches(" evdeza ", "Evdeza"));
+            Assert.False(SignatureVerifier.NameMatches("Evdeza Labs", "Evdeza"));
             Assert.False(SignatureVerifier.NameMatches("EvdezaX", "Evdeza"));
             Assert.False(SignatureVerifier.NameMatches("Evde", "Evdeza"));
         }
