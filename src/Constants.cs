@@ -147,18 +147,18 @@ namespace UlaaUpdateAssistant
         public static string UlaaBaseUserDir = Path.Combine("Evdeza", "Ulaa", "User Data");
 
         //DLL paths
-        public static string WebViewDllBaseDir = Path.Combine("UlaaUpdateAssistant", "webview.dll");
-        public static string WebView2LoaderDllBaseDir = Path.Combine("UlaaUpdateAssistant", "WebView2Loader.dll");
+        public static string WebViewDllRelativePath = Path.Combine("UlaaUpdateAssistant", "webview.dll");
+        public static string WebView2LoaderDllRelativePath = Path.Combine("UlaaUpdateAssistant", "WebView2Loader.dll");
 
         public static string CurrentUserRoamingDir = GetCurrentUserRoamingDir();
-        public static string CurrentUserProfilePath = GetLoggedInUserLocalAppData();
+        public static string CurrentUserLocalAppDataDir = GetLoggedInUserLocalAppData();
 
         // Temp dir paths
-        public static string LegacyTempUpdateAssistantDirPath = Path.Combine(CurrentUserProfilePath, @"Temp", "UlaaUpdateAssistant");
-        public static string LegacyTempBrowserDownloadDirPath = Path.Combine(CurrentUserProfilePath, @"Temp", "ulaa_temp");
+        public static string LegacyTempUpdateAssistantDirPath = Path.Combine(CurrentUserLocalAppDataDir, @"Temp", "UlaaUpdateAssistant");
+        public static string LegacyTempBrowserDownloadDirPath = Path.Combine(CurrentUserLocalAppDataDir, @"Temp", "ulaa_temp");
 
         //user level dir paths
-        public static string UserLevelUlaaInstallationDir = Path.Combine(Constants.CurrentUserProfilePath, UlaaBaseDir);
+        public static string UserLevelUlaaInstallationDir = Path.Combine(Constants.CurrentUserLocalAppDataDir, UlaaBaseDir);
         public static string UserLevelUpdaterDirPath = Path.Combine(UserLevelUlaaInstallationDir, "UlaaUpdateAssistant");
         public static string UserLevelInstallerPath = Path.Combine(UserLevelUpdaterDirPath, "UlaaUpdateAssistant.exe");
 

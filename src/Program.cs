@@ -553,8 +553,8 @@ namespace UlaaUpdateAssistant
                 string installationDir = isSystemLevel
                     ? Constants.SystemLevelUlaaInstallationDir
                     : Constants.UserLevelUlaaInstallationDir;
-                Utils.RemoveFile(Path.Combine(installationDir, Constants.WebViewDllBaseDir));
-                Utils.RemoveFile(Path.Combine(installationDir, Constants.WebView2LoaderDllBaseDir));
+                Utils.RemoveFile(Path.Combine(installationDir, Constants.WebViewDllRelativePath));
+                Utils.RemoveFile(Path.Combine(installationDir, Constants.WebView2LoaderDllRelativePath));
                 TaskScheduler.RemoveScheduledTaskIfExists("UlaaUpdater");
             }
             catch (Exception ex)
@@ -608,10 +608,10 @@ namespace UlaaUpdateAssistant
 
         private static bool ShouldUpgrade(string installationDir, string updaterDirPath)
         {
-            string webview2AppLdrDllpath = Path.Combine(installationDir, Constants.WebViewDllBaseDir);
-            string webview2LoaderDllPath = Path.Combine(installationDir, Constants.WebView2LoaderDllBaseDir);
+            string webViewDllPath = Path.Combine(installationDir, Constants.WebViewDllRelativePath);
+            string webview2LoaderDllPath = Path.Combine(installationDir, Constants.WebView2LoaderDllRelativePath);
 
-            return File.Exists(webview2AppLdrDllpath) && File.Exists(webview2LoaderDllPath);
+            return File.Exists(webViewDllPath) && File.Exists(webview2LoaderDllPath);
         }
 
         private static void PerformUpgrade(bool isSystemLevel)

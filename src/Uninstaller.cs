@@ -16,7 +16,7 @@ namespace UlaaUpdateAssistant
                 string updaterDirPath = Path.Combine(baseInstallDir, "UlaaUpdateAssistant");
                 string updateAssistantExePath = Path.Combine(updaterDirPath, "UlaaUpdateAssistant.exe");
                 
-                string msiRegOwner = $"reg query \"{(isSystemLevel ? "HKLM" : "HKCU")}\\Software\\Evdeza\\Ulaa\\UpdateAssistant\" /v MsiInstalled";
+                string msiOwnerCheckCommand = $"reg query \"{(isSystemLevel ? "HKLM" : "HKCU")}\\Software\\Evdeza\\Ulaa\\UpdateAssistant\" /v MsiInstalled";
 
                 // Stop Updater Service (if system-level)
                 if (isSystemLevel)
@@ -60,7 +60,7 @@ namespace UlaaUpdateAssistant
 
                     Program.Log("Ulaa Update Assistant is uninstalled successfully (msiexec removes the remaining files)");
                     ProcessHelper.ScheduleDeferredDirectoryCleanup(updaterDirPath,
-                        15, msiRegOwner);
+                        15, msiOwnerCheckCommand);
                     PreserveUninstallLog(updaterDirPath);
                     CleanUpdaterDirectoryForMsi(updaterDirPath, updateAssistantExePath);
                     Environment.Exit(0);
@@ -91,7 +91,7 @@ namespace UlaaUpdateAssistant
                         isSystemLevel ? Constants.SystemLevelUlaaExePath : Constants.UserLevelUlaaExePath);
                     ProcessHelper.ScheduleDeferredDirectoryCleanup(
                         hasBrowserLeftover ? updaterDirPath : baseInstallDir,
-                        3, msiRegOwner);
+                        3, msiOwnerCheckCommand);
                 }
                 // Remove the user-level Add/Remove Programs entry
                 if (!isSystemLevel)
@@ -127,8 +127,8 @@ namespace UlaaUpdateAssistant
         {
             try
             {
-                string livedLog = Path.Combine(updaterDirPath, "UlaaUpdateAssistant.log");
-                if (!File.Exists(livedLog)) return;
+                string updaterLog = Path.Combine(updaterDirPath, "UlaaUpdateAssistant.log");
+                if (!File.Exists(updaterLog)) return;
                 string preserved = Path.Combine(Path.GetTempPath(), "UlaaUpdateAssistant-uninstall.log");
                 Program.Log("Uninstall log preserved at " + preserved);
                 if (File.Exists(preserved))
@@ -143,7 +143,7 @@ namespace UlaaUpdateAssistant
                 {
                     return;
                 }
-                File.Copy(livedLog, preserved, false);
+                File.Copy(updaterLog, preserved, false);
             }
             catch { /* logging-only copy; best effort */ }
         }

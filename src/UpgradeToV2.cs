@@ -206,9 +206,9 @@ public partial class UpgradeToV2 : Form
 
             // Remove Msix updater for old users (if exist)
             Utils.RemoveDirectory(Path.Combine(Constants.CurrentUserRoamingDir, "UlaaUpdateAssistant.exe"));
-            Utils.RemoveFile(Path.Combine(Constants.CurrentUserProfilePath, "Temp", "UlaaUpdateAssistant.exe"));
-            Utils.RemoveFile(Path.Combine(Constants.CurrentUserProfilePath, "Temp", "webview.dll"));
-            Utils.RemoveFile(Path.Combine(Constants.CurrentUserProfilePath, "Temp", "WebView2Loader.dll"));
+            Utils.RemoveFile(Path.Combine(Constants.CurrentUserLocalAppDataDir, "Temp", "UlaaUpdateAssistant.exe"));
+            Utils.RemoveFile(Path.Combine(Constants.CurrentUserLocalAppDataDir, "Temp", "webview.dll"));
+            Utils.RemoveFile(Path.Combine(Constants.CurrentUserLocalAppDataDir, "Temp", "WebView2Loader.dll"));
 
             Program.Log($"Old Update Assistant stopped and removed successfully");
         }
@@ -231,9 +231,9 @@ public partial class UpgradeToV2 : Form
 
             Directory.CreateDirectory(ulaaUpdateAssistantDir);
 
-            var sourceDirPath = Application.ExecutablePath;
+            var sourceFilePath = Application.ExecutablePath;
             var targetFilePath = Path.Combine(ulaaUpdateAssistantDir, "UlaaUpdateAssistant.exe");
-            Utils.CopyFile(sourceDirPath, targetFilePath);
+            Utils.CopyFile(sourceFilePath, targetFilePath);
         }
         catch (Exception ex)
         {
