@@ -49,7 +49,7 @@ namespace UlaaUpdateAssistant
                         SetRegistryPermissions(appIdRegistryKeyPath);
                         appIdKey.SetValue("", "Ulaa COM server");
                         appIdKey.SetValue("LocalService", Constants.UlaaUpdaterServiceName);
-                        appIdKey.SetValue("AuthenticationLevel", 6, RegistryValueKind.DWord);
+                        appIdKey.SetValue("AuthenticationLevel", (int)UpdaterService.RpcAuthnLevel.PacketPrivacy, RegistryValueKind.DWord);
                         appIdKey.SetValue("AccessPermission", GetAccessPermission(), RegistryValueKind.Binary);
                         appIdKey.SetValue("LaunchPermission", GetLaunchPermission(), RegistryValueKind.Binary);
                         appIdKey.SetValue("RunAs", @"NT AUTHORITY\SYSTEM");

@@ -728,8 +728,7 @@ public partial class UlaaUpdateAssistant : Form
 			await UpdateInfoProvider.DownloadFile(installerLatestUrl, newInstallerPath);
 
 			// Verify hash and signature while holding the download open exclusively.
-			FileStream pinnedNew;
-			using (pinnedNew = Utils.OpenForExclusiveExecute(newInstallerPath))
+			using (FileStream pinnedNew = Utils.OpenForExclusiveExecute(newInstallerPath))
 			{
 				Utils.VerifyFileHashOrThrow(pinnedNew, updaterLatestSha256);
 				Utils.VerifyInstallerSignatureOrThrow(newInstallerPath);

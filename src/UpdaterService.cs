@@ -134,7 +134,7 @@ namespace UlaaUpdateAssistant
 
             // Register for local server, REGCLS_MULTIPLEUSE
             Guid updaterClsid = typeof(UpdaterCom).GUID;
-            hr = CoRegisterClassObject(ref updaterClsid, factory, CLSCTX_LOCAL_SERVER, (int)REGCLS_MULTIPLEUSE, out classObjectCookie);
+            hr = CoRegisterClassObject(ref updaterClsid, factory, CLSCTX_LOCAL_SERVER, REGCLS_MULTIPLEUSE, out classObjectCookie);
             if (hr < 0)
             {
                 Log($"CoRegisterClassObject failed with error: 0x{hr:X}");
